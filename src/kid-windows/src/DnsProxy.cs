@@ -100,7 +100,7 @@ public sealed class DnsProxy : IDisposable
             udp.Client.ExclusiveAddressUse = true;
             udp.Client.Bind(new IPEndPoint(address, 53));
             var tcp = new TcpListener(address, 53);
-            listeners.Add(tcp);
+            listeners.Add(tcp.Server);
             if (address.AddressFamily == AddressFamily.InterNetworkV6) tcp.Server.DualMode = false;
             tcp.Server.ExclusiveAddressUse = true;
             tcp.Start();
