@@ -104,6 +104,7 @@ public class Jobs : Harness
         File.WriteAllText(Path.Combine(Store.Root, "dns-backup.json"), "{}");
         File.WriteAllText("/etc/resolv.conf", "nameserver 127.0.0.1\nnameserver ::1\n");
         using var window = new Window();
+        Assert.Equal(["Status", "Setup & recovery"], OnUi(() => window.Field<TabControl>("tabs").TabPages.Cast<TabPage>().Select(p => p.Text).ToArray()));
         var dashboard = window.Field<StatusDashboard>("dashboard");
         OnUi(dashboard.RefreshStatus).Wait();
         var cards = OnUi(() => dashboard.Controls[0].Controls.OfType<Panel>().Skip(1).Take(5).Select(p => string.Join("|", p.Controls.Cast<Control>().Select(c => c.Text))).ToArray());
