@@ -55,11 +55,14 @@ public static class WindowsHeartbeat
             case "Enable":
                 if (!File.Exists(Backup))
                     File.WriteAllText(Backup, JsonSerializer.Serialize(adapters.ToDictionary(a => a.Name, a => a.GetIPProperties().DnsAddresses.Select(d => d.ToString()).Except(Local).ToArray())));
-                if (!(await Command("sc", $"query {Service}", ct)).Contains("RUNNING")) await Command("sc", $"start {Service}", ct);
-                for (var wait = 0; !(await Command("sc", $"query {Service}", ct)).Contains("RUNNING"); wait++)
+                if (!await Running(ct))
                 {
-                    if (wait == 30) throw new InvalidOperationException("The DorteRix DNS service did not start. Reinstall with Install.ps1, then retry.");
-                    await Task.Delay(1000, ct);
+                    await Command("sc", $"start {Service}", ct);
+                    for (var wait = 0; !await Running(ct); wait++)
+                    {
+                        if (wait == 30) throw new InvalidOperationException("The DorteRix DNS service did not start. Reinstall with Install.ps1, then retry.");
+                        await Task.Delay(1000, ct);
+                    }
                 }
                 foreach (var adapter in adapters)
                 {
@@ -77,12 +80,14 @@ public static class WindowsHeartbeat
                         await Command("netsh", $"interface {family} set dnsservers name=\"{name}\" source=static address={mine[0]} register=none validate=no", ct);
                         for (var i = 1; i < mine.Length; i++) await Command("netsh", $"interface {family} add dnsservers name=\"{name}\" address={mine[i]} index={i + 1} validate=no", ct);
                     }
-                if ((await Command("sc", $"query {Service}", ct)).Contains("RUNNING")) await Command("sc", $"stop {Service}", ct);
+                if (await Running(ct)) await Command("sc", $"stop {Service}", ct);
                 File.Delete(Backup);
                 return;
             default: throw new ArgumentException("Unknown action " + action, nameof(action));
         }
     }
+
+    static async Task<bool> Running(CancellationToken ct) => (await Command("sc", $"query {Service}", ct)).Contains("RUNNING");
 
     static async Task<string> Command(string file, string arguments, CancellationToken ct)
     {
