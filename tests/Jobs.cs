@@ -72,6 +72,8 @@ public class Jobs : Harness
         window.Do("Test and enable DNS", 120);
         Assert.Equal("Previous DNS settings restored. Pairing is retained.", window.Do("Remove DNS and restore previous settings"));
         Assert.Equal(before, File.ReadAllText("/etc/resolv.conf"));
+        // The adapter's servers came from DHCP, and it follows DHCP again: no static NameServer is left.
+        Assert.Null(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\eth0", "NameServer", null));
         Assert.Contains("STOPPED", Run("sc", "query DorteRixKidPrototype").Output);
         Assert.False(File.Exists(Path.Combine(Store.Root, "dns-backup.json")));
         Assert.False(LastReport(provision).GetProperty("configured").GetBoolean());

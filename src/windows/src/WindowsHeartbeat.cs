@@ -1,5 +1,6 @@
 namespace DorteRix.Kid;
 
+using Microsoft.Win32;
 using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -53,8 +54,9 @@ public static class WindowsHeartbeat
                         throw new InvalidOperationException($"{adapter.Name} does not use the local DorteRix DNS. Use Test and enable DNS again.");
                 return;
             case "Enable":
+                // Only static servers are kept (Windows holds them in the registry as NameServer); an adapter or family without any follows DHCP again on Disable.
                 if (!File.Exists(Backup))
-                    File.WriteAllText(Backup, JsonSerializer.Serialize(adapters.ToDictionary(a => a.Name, a => a.GetIPProperties().DnsAddresses.Select(d => d.ToString()).Except(Local).ToArray())));
+                    File.WriteAllText(Backup, JsonSerializer.Serialize(adapters.ToDictionary(a => a.Name, a => new[] { "Tcpip", "Tcpip6" }.SelectMany(stack => $"{Registry.GetValue($@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\{stack}\Parameters\Interfaces\{a.Id}", "NameServer", null)}".Split([',', ' '], StringSplitOptions.RemoveEmptyEntries)).Except(Local).ToArray())));
                 if (!await Running(ct))
                 {
                     await Command("sc", $"start {Service}", ct);
