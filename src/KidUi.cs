@@ -20,8 +20,7 @@ public static class DashboardStatus
     {
         if(!paired)
         {
-            var setup="Setup needed";
-            return new(StatusLevel.Yellow,"Finish setting up this PC","Pair with DorteRix Parent, then test and enable DNS.",new[]{"Service health","DNS configuration","Filtering","Policy version","Parent heartbeat"}.Select(title=>new StatusItem(title,StatusLevel.Yellow,setup,"Open the Setup tab to get started.")).ToArray());
+            return new(StatusLevel.Yellow,"Finish setting up this PC","Pair with DorteRix Parent, then test and enable DNS.",new[]{"Service health","DNS configuration","Filtering","Policy version","Parent heartbeat"}.Select(title=>new StatusItem(title,StatusLevel.Yellow,"Setup needed","Open the Setup tab to get started.")).ToArray());
         }
         bool serviceOk=running.GetValueOrDefault()&&serviceUpdated.HasValue&&Fresh(serviceUpdated.Value,now,TimeSpan.FromSeconds(15));
         bool dnsOk=dnsChecked.HasValue&&Fresh(dnsChecked.Value,now,TimeSpan.FromSeconds(35));
